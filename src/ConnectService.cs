@@ -35,7 +35,7 @@ namespace sydenor.printhub.notify
         //静默安装，初始化客户端配置
         public bool InitClientSetting(string strAdminName, string strPwd, string strMac)
         {
-            string strUrl = @"http://203.0.113.10/printcloud/printservice/clientsetup?adminName=" + strAdminName + "&adminPwd=" + strPwd + "&clientMac=" + strMac;
+            string strUrl = ClientCommon.ReadIniData("ClientSetup", @"http://203.0.113.10/printcloud/printservice/clientsetup", ClientCommon.sConfigFile, "Config") + "?adminName=" + strAdminName + "&adminPwd=" + strPwd + "&clientMac=" + strMac;
 
             try
             {
@@ -566,7 +566,7 @@ namespace sydenor.printhub.notify
                             simpleDuplexType = "双面";
                         }
                         string colorType = "黑白";
-                        if (dic["duplex"] != "Grayscale")
+                        if (dic["color"] != "Grayscale")
                         {
                             colorType = "彩色";
                         }
