@@ -55,7 +55,7 @@ namespace sydenor.printhub.notify
             {
                 return noText;
             }
-            return lines[index].Substring(lines[index].IndexOf('=') + 1).Trim();
+            return valueAt(lines, index);
         }
 
         /// <summary>
@@ -100,6 +100,11 @@ namespace sydenor.printhub.notify
             return true;
         }
 
+        private static string valueAt(List<string> lines, int index)
+        {
+            return lines[index].Substring(lines[index].IndexOf('=') + 1).Trim();
+        }
+
         private static List<string> readLines(string iniFilePath)
         {
             return File.Exists(iniFilePath) ? File.ReadAllLines(iniFilePath).ToList() : new List<string>();
@@ -127,10 +132,10 @@ namespace sydenor.printhub.notify
                 else if (inSection && line.Length > 0)
                 {
                     end = i + 1;
-                    int pos = line.IndexOf('=');
-                    if (pos > 0 && !keys.ContainsKey(line.Substring(0, pos).Trim()))
+                    string key = line.Substring(0, Math.Max(line.IndexOf('='), 0)).Trim();
+                    if (key.Length > 0 && !keys.ContainsKey(key))
                     {
-                        keys.Add(line.Substring(0, pos).Trim(), i);
+                        keys.Add(key, i);
                     }
                 }
             }
@@ -147,7 +152,7 @@ namespace sydenor.printhub.notify
             JObject param = new JObject();
             foreach (KeyValuePair<string, int> key in findKeys(lines, "PrintInfo", out end))
             {
-                param[key.Key] = lines[key.Value].Substring(lines[key.Value].IndexOf('=') + 1).Trim();
+                param[key.Key] = valueAt(lines, key.Value);
             }
             param["isFromMessage"] = isFromMessage;
             return param.ToString(Newtonsoft.Json.Formatting.None);
