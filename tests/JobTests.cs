@@ -227,6 +227,7 @@ namespace sydenor.printhub.notify.Tests
                     }
                     Setup.Config("Password=" + Setup.WrongPassword);
                     Setup.PrintJob(new byte[] { 1 });
+                    Login.Instance.joRet = null; //as in a new Backend.exe, not logged in
                     Assert.False(new UploadFile().upload());
 
                     Setup.Until(() => File.Exists(log) && File.ReadAllText(log).Contains(Login.PREFIX_LOGIN_ERROR), "login error noted");
@@ -277,7 +278,7 @@ namespace sydenor.printhub.notify.Tests
         }
 
         [Fact]
-        public void WatermarkIsFetchedIntoABitmap()
+        public void WatermarkIsFetchedIntoABitmapAndAMissingOneFails()
         {
             using (new Server())
             {
@@ -287,6 +288,9 @@ namespace sydenor.printhub.notify.Tests
                 Assert.True(new ConnectService().GetWatermarkFile(Setup.Host, "/printhub/watermark/watermark.png", ref bitmap));
 
                 Assert.Equal(new Size(64, 32), bitmap.Size);
+                ConnectService service = new ConnectService();
+                Assert.False(service.GetWatermarkFile(Setup.Host, "/printhub/watermark/missing.png", ref bitmap));
+                Assert.StartsWith("连接服务器失败", service.m_strError);
             }
         }
 

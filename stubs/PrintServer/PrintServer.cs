@@ -70,9 +70,15 @@ namespace sydenor.printhub.notify.stubs
             string contentType = "application/json; charset=utf-8";
             try
             {
-                if (path.StartsWith("/printhub/watermark/"))
+                string image = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetFileName(req.Url.AbsolutePath));
+                if (path.StartsWith("/printhub/watermark/") && !File.Exists(image))
                 {
-                    body = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetFileName(req.Url.AbsolutePath)));
+                    ctx.Response.StatusCode = 404;
+                    body = Encoding.UTF8.GetBytes(fail("404", "not found").ToString(Formatting.None));
+                }
+                else if (path.StartsWith("/printhub/watermark/"))
+                {
+                    body = File.ReadAllBytes(image);
                     contentType = "image/png";
                 }
                 else

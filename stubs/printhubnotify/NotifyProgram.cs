@@ -1,7 +1,8 @@
 // Stand-in for the notify program printhubnotify.exe, another program than this one; not the real one.
 // It does what the notify side does with the back end's own classes: registers its listen port and
 // logs in with the config.ini beside it, listens with TcpServer, accepts each message signed for its
-// user (Utils.unEncryptMessage), prints it and appends it to notify-messages.log beside it.
+// user or, as a back end that isn't logged in signs it, for TcpClient.tempUserId (Utils.unEncryptMessage),
+// prints it and appends it to notify-messages.log beside it.
 // It runs until it is stopped.
 using System;
 using System.IO;
@@ -18,8 +19,12 @@ namespace sydenor.printhub.notify.stubs
             TcpServer server = new TcpServer();
             server.messageHandler += (sender, e) =>
             {
-                string userId = Login.Instance.getUserId();
-                string msg = Utils.unEncryptMessage(string.IsNullOrEmpty(userId) ? TcpClient.tempUserId : userId, e.Msg);
+                //未登录的后台(如登录失败时)用 TcpClient.tempUserId 签名.
+                string msg = Utils.unEncryptMessage(Login.Instance.getUserId(), e.Msg);
+                if (string.IsNullOrEmpty(msg))
+                {
+                    msg = Utils.unEncryptMessage(TcpClient.tempUserId, e.Msg);
+                }
                 if (string.IsNullOrEmpty(msg))
                 {
                     return;
