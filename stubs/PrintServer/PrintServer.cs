@@ -70,16 +70,19 @@ namespace sydenor.printhub.notify.stubs
             string contentType = "application/json; charset=utf-8";
             try
             {
-                string image = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetFileName(req.Url.AbsolutePath));
-                if (path.StartsWith("/printhub/watermark/") && !File.Exists(image))
+                if (path.StartsWith("/printhub/watermark/"))
                 {
-                    ctx.Response.StatusCode = 404;
-                    body = Encoding.UTF8.GetBytes(fail("404", "not found").ToString(Formatting.None));
-                }
-                else if (path.StartsWith("/printhub/watermark/"))
-                {
-                    body = File.ReadAllBytes(image);
-                    contentType = "image/png";
+                    string image = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetFileName(req.Url.AbsolutePath));
+                    if (File.Exists(image))
+                    {
+                        body = File.ReadAllBytes(image);
+                        contentType = "image/png";
+                    }
+                    else
+                    {
+                        ctx.Response.StatusCode = 404;
+                        body = Encoding.UTF8.GetBytes(fail("404", "not found").ToString(Formatting.None));
+                    }
                 }
                 else
                 {
