@@ -17,12 +17,14 @@ namespace sydenor.printhub.notify
                 userId = tempUserId;
             }
             string realMsg = Utils.encryptMessage(userId, msg);
-            System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("127.0.0.1", TcpServer.listenPort);
-            NetworkStream stream = client.GetStream();
-            Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(realMsg.ToCharArray());
-            stream.Write(bytes, 0, bytes.Length);
-            stream.Close();
-            client.Close();
+            using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("127.0.0.1", TcpServer.listenPort))
+            {
+                NetworkStream stream = client.GetStream();
+                Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(realMsg.ToCharArray());
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Close();
+                client.Close();
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using log4net.Repository.Hierarchy;
 using Newtonsoft.Json.Linq;
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -73,12 +74,26 @@ namespace sydenor.printhub.notify
                     Socket client = listener.AcceptSocket();
                     Thread th = new Thread(() =>
                     {
-
-                        byte[] buff = new byte[1024];
-                        int size = client.Receive(buff);
-                        String message = Encoding.UTF8.GetString(buff, 0, size);
-                        raiseMessageEvent(message);
-                        client.Close();
+                        try
+                        {
+                            byte[] buff = new byte[1024];
+                            MemoryStream received = new MemoryStream();
+                            int size;
+                            while ((size = client.Receive(buff)) > 0) //发送方写完即关闭连接
+                            {
+                                received.Write(buff, 0, size);
+                            }
+                            String message = Encoding.UTF8.GetString(received.ToArray());
+                            raiseMessageEvent(message);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogHelper.WriteLog("接收消息失败," + ex.Message);
+                        }
+                        finally
+                        {
+                            client.Close();
+                        }
                     });
                     th.Start();
                 }

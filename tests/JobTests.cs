@@ -6,8 +6,12 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace sydenor.printhub.notify.Tests
@@ -220,6 +224,12 @@ namespace sydenor.printhub.notify.Tests
                     Assert.False(Utils.notificationIsStarted(ClientCommon.localPath));
                     Setup.Until(() => Setup.Listening(TcpServer.listenPort), "notify program listening");
                     TcpClient.sendMessage("hello");
+                    TcpClient.sendMessage(new string('x', 3000));
+                    using (Socket reset = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                    {
+                        reset.Connect("127.0.0.1", TcpServer.listenPort);
+                        reset.LingerState = new LingerOption(true, 0); //closes with a reset
+                    }
                     using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("127.0.0.1", TcpServer.listenPort))
                     {
                         byte[] forged = Encoding.UTF8.GetBytes(Utils.encryptMessage("someone else", "forged"));
@@ -233,6 +243,7 @@ namespace sydenor.printhub.notify.Tests
                     Setup.Until(() => File.Exists(log) && File.ReadAllText(log).Contains(Login.PREFIX_LOGIN_ERROR), "login error noted");
                     string[] lines = File.ReadAllLines(log);
                     Assert.Contains("hello", lines);
+                    Assert.Contains(new string('x', 3000), lines);
                     Assert.Contains(Login.PREFIX_LOGIN_ERROR + "用户名或密码错误", lines);
                     Assert.DoesNotContain("forged", lines);
                 }
