@@ -26,8 +26,9 @@ namespace sydenor.printhub.notify
                     {
                         if (_instance == null)
                         {
-                            _instance = new Router();
-                            _instance.init();
+                            Router router = new Router();
+                            router.init();
+                            _instance = router;
                         }
                     }
                 }
@@ -255,7 +256,7 @@ namespace sydenor.printhub.notify
                 {
                     lastServerIP = selectedServer.ToString();
 
-                    if (nodes.Length == 0 || (nodes.Length > 0 && !selectedServer.ToString().Equals(MasterServer.ToString())))
+                    if (nodes.Length == 0 || (nodes.Length > 0 && (MasterServer == null || !selectedServer.ToString().Equals(MasterServer.ToString()))))
                     {
                         ClientCommon.WriteIniData("LastNodeServer", lastServerIP, ClientCommon.sConfigFile, "Config");
                         ClientCommon.WriteIniData("LastClientIP", clientIP, ClientCommon.sConfigFile, "Config");
@@ -289,14 +290,15 @@ namespace sydenor.printhub.notify
         { 
             List<ServerInfo> livingServers = new List<ServerInfo>();
             //检测一下主服务器.
-            if (serverIsOnline(MasterServer))
+            if (MasterServer != null && serverIsOnline(MasterServer))
             {
                 serverChanged(MasterServer);
                 _isUpdateNodeInfo = true;//更改标签
             }
-            Thread[] threads = new Thread[nodes.Length];
+            ServerInfo[] checkedNodes = nodes; //节点列表有变化时init会替换nodes
+            Thread[] threads = new Thread[checkedNodes.Length];
             int i = 0;
-            foreach (ServerInfo server in nodes)
+            foreach (ServerInfo server in checkedNodes)
             {
                 Thread t = new Thread(nodeIsLiving);
                 t.Start(server);
@@ -309,7 +311,7 @@ namespace sydenor.printhub.notify
                 t.Join();
 
             }
-            foreach (ServerInfo server in nodes)
+            foreach (ServerInfo server in checkedNodes)
             {
                 if (server.IsLiving)
                 {
@@ -360,7 +362,7 @@ namespace sydenor.printhub.notify
             List<ServerInfo> livingServers = getLivingServers();
             if (livingServers.Count == 0)//如果没有可用传服务器.
             {
-                selectServer = MasterServer.IsLiving ? MasterServer : null;
+                selectServer = MasterServer != null && MasterServer.IsLiving ? MasterServer : null;
             }
             else if (livingServers.Count == 1)
             {
@@ -465,20 +467,28 @@ namespace sydenor.printhub.notify
         /// <returns></returns>
         public bool serverChanged(ServerInfo server)
         {
-            string url = string.Format("{0}/printhub/central/api/queryCompanyHosts", server.ToString());
-            string strResponse = HttpHelper.CreateGetHttpResponse(url);
-            JObject json = JObject.Parse(strResponse);
-            string code = json["code"].ToString();
-            switch (code)
+            try
             {
-                case "01":
-                    string data = json["data"].ToString();
-                    return writeNodeServers(data);
-                case "91":
-                    LogHelper.WriteLog("获取服务器列表出错，" + json["err"].ToString());
-                    return false;
-                default:
-                    return false;
+                string url = string.Format("{0}/printhub/central/api/queryCompanyHosts", server.ToString());
+                string strResponse = HttpHelper.CreateGetHttpResponse(url);
+                JObject json = JObject.Parse(strResponse);
+                string code = json["code"].ToString();
+                switch (code)
+                {
+                    case "01":
+                        string data = json["data"].ToString();
+                        return writeNodeServers(data);
+                    case "91":
+                        LogHelper.WriteLog("获取服务器列表出错，" + json["err"].ToString());
+                        return false;
+                    default:
+                        return false;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogHelper.WriteLog(string.Format("获取服务器{0}列表出错，{1}", server.ToString(), ex.Message));
+                return false;
             }
         }
 

@@ -149,6 +149,47 @@ namespace sydenor.printhub.notify.Tests
         }
 
         [Fact]
+        public void ServerChoiceFindsNoServerWithoutAMasterAndKeepsTheLastNodeWhenItCannotListTheNodes()
+        {
+            FieldInfo router = typeof(Router).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static);
+            router.SetValue(null, null);
+            try
+            {
+                Setup.Config("ServerIP=");
+                Assert.Equal("", Router.Instance.getAvaliableServer());
+
+                using (HttpListener node = new HttpListener()) //a node that tells its time and answers nothing else
+                {
+                    node.Prefixes.Add("http://127.0.0.1:18181/");
+                    node.Start();
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            while (true)
+                            {
+                                HttpListenerContext request = node.GetContext();
+                                bool time = request.Request.Url.AbsolutePath.EndsWith("getServerTime");
+                                request.Response.StatusCode = time ? 200 : 404;
+                                byte[] body = Encoding.UTF8.GetBytes(time ? "{code:'01',localIP:'127.0.0.1'}" : "");
+                                request.Response.OutputStream.Write(body, 0, body.Length);
+                                request.Response.Close();
+                            }
+                        }
+                        catch (Exception) { } //stopped
+                    }) { IsBackground = true }.Start();
+                    Setup.Config("ServerIP=127.0.0.1:18183", "LastNodeServer=http://127.0.0.1:18181", "LastClientIP=" + IPHelper.getLocalIP(null));
+
+                    Assert.Equal("http://127.0.0.1:18181", Router.Instance.getAvaliableServer());
+                }
+            }
+            finally
+            {
+                router.SetValue(null, null);
+            }
+        }
+
+        [Fact]
         public void JobListShowsEachJobsNameColourDuplexPagesPaperAndTime()
         {
             using (new Server())
