@@ -35,7 +35,7 @@ namespace sydenor.printhub.notify
         //静默安装，初始化客户端配置
         public bool InitClientSetting(string strAdminName, string strPwd, string strMac)
         {
-            string strUrl = ClientCommon.ReadIniData("ClientSetup", @"http://203.0.113.10/printcloud/printservice/clientsetup", ClientCommon.sConfigFile, "Config") + "?adminName=" + strAdminName + "&adminPwd=" + strPwd + "&clientMac=" + strMac;
+            string strUrl = ClientCommon.ReadIniData("ClientSetup", @"http://203.0.113.10/printcloud/printservice/clientsetup", ClientCommon.sConfigFile, "Config") + "?adminName=" + Uri.EscapeDataString(strAdminName) + "&adminPwd=" + Uri.EscapeDataString(strPwd) + "&clientMac=" + Uri.EscapeDataString(strMac);
 
             try
             {
@@ -175,6 +175,7 @@ namespace sydenor.printhub.notify
                     Stream stream = _webResponse.GetResponseStream();
                     CopyTo(stream, newStream);
                 }
+                newStream.Position = 0;
 
                 bitMap = new Bitmap(newStream);
 
@@ -422,8 +423,8 @@ namespace sydenor.printhub.notify
             LogHelper.WriteLog("AuthByDomainUser strHost:" + strHost);
             string strToken;
             string strUrl = strHost + ClientCommon.ReadIniData("PortAuthByDomainUser", "/printhub/printservice/authByDomainUser", ClientCommon.sConfigFile, "Config") 
-                                    + "?domain=" + strDomain 
-                                    + "&domainUser=" + strDomainUser 
+                                    + "?domain=" + Uri.EscapeDataString(strDomain)
+                                    + "&domainUser=" + Uri.EscapeDataString(strDomainUser)
                                     + "&mac=" + strMac 
                                     + "&isfrommessage=" + isFromMessage
                                     + "&listenPort=" + listenPort;
@@ -540,44 +541,52 @@ namespace sydenor.printhub.notify
                 return null;
             }
 
-            string url = buildHost(strAvaliableServer) + ClientCommon.ReadIniData("GetJobList", "/printhub/printservice/getJobList", ClientCommon.sConfigFile, "Config") + "?token=" + token;
-            string strRet = HttpHelper.CreateGetHttpResponse(url);
-
-            JObject jRet = JObject.Parse(strRet);
-            string strErrorCode = jRet["code"].ToString();
-            switch (strErrorCode)
+            try
             {
-                case "01":
-                    List<Dictionary<string, string>> list = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(jRet["joblist"].ToString());
-                    List<JobInfoModel> result = new List<JobInfoModel>();
-                    foreach (Dictionary<string, string> dic in list)
-                    {
-                        //时间格式转换
-                        long lTime;
-                        long.TryParse(dic["submittime"], out lTime);
-                        System.DateTime startTime = new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
-                        System.DateTime dtTime = startTime.AddMilliseconds(lTime).ToLocalTime();
-                        //页码
-                        int pageCount;
-                        int.TryParse(dic["pagecount"], out pageCount);
-                        string simpleDuplexType = "单面";
-                        if (dic["duplex"] != "OneSided")
-                        {
-                            simpleDuplexType = "双面";
-                        }
-                        string colorType = "黑白";
-                        if (dic["color"] != "Grayscale")
-                        {
-                            colorType = "彩色";
-                        }
+                string url = buildHost(strAvaliableServer) + ClientCommon.ReadIniData("GetJobList", "/printhub/printservice/getJobList", ClientCommon.sConfigFile, "Config") + "?token=" + token;
+                string strRet = HttpHelper.CreateGetHttpResponse(url);
 
-                        JobInfoModel model = new JobInfoModel { Id = dic["id"], Name = dic["name"], CreateTime = dtTime, ColorType = colorType, SimpleDuplexType = simpleDuplexType, PageCount = pageCount, PageSize = dic["pagesize"] };
-                        result.Add(model);
-                    }
-                    return result;
-                case "91":
-                    m_strError = jRet["err"].ToString();
-                    return null;
+                JObject jRet = JObject.Parse(strRet);
+                string strErrorCode = jRet["code"].ToString();
+                switch (strErrorCode)
+                {
+                    case "01":
+                        List<Dictionary<string, string>> list = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(jRet["joblist"].ToString());
+                        List<JobInfoModel> result = new List<JobInfoModel>();
+                        foreach (Dictionary<string, string> dic in list)
+                        {
+                            //时间格式转换
+                            long lTime;
+                            long.TryParse(dic["submittime"], out lTime);
+                            System.DateTime startTime = new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
+                            System.DateTime dtTime = startTime.AddMilliseconds(lTime).ToLocalTime();
+                            //页码
+                            int pageCount;
+                            int.TryParse(dic["pagecount"], out pageCount);
+                            string simpleDuplexType = "单面";
+                            if (dic["duplex"] != "OneSided")
+                            {
+                                simpleDuplexType = "双面";
+                            }
+                            string colorType = "黑白";
+                            if (dic["color"] != "Grayscale")
+                            {
+                                colorType = "彩色";
+                            }
+
+                            JobInfoModel model = new JobInfoModel { Id = dic["id"], Name = dic["name"], CreateTime = dtTime, ColorType = colorType, SimpleDuplexType = simpleDuplexType, PageCount = pageCount, PageSize = dic["pagesize"] };
+                            result.Add(model);
+                        }
+                        return result;
+                    case "91":
+                        m_strError = jRet["err"].ToString();
+                        return null;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogHelper.WriteLog(ex.Message);
+                m_strError = "连接服务器失败：" + ex.Message;
             }
             return null;
         }

@@ -209,6 +209,8 @@ namespace sydenor.printhub.notify.Tests
                 Assert.InRange(grey.CreateTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
                 File.Delete(file);
             }
+            Assert.Null(Login.Instance.getJobs()); //the server has stopped
+            Assert.StartsWith("连接服务器失败", Login.Instance.errMsg);
         }
 
         [Fact]
@@ -315,7 +317,7 @@ namespace sydenor.printhub.notify.Tests
         [Fact]
         public void ClientSetupRegistersTheMacSoThatMacLoginWorksAndRefusesAWrongAdmin()
         {
-            using (new Server("{ macs: [] }"))
+            using (new Server("{ macs: [], admin: { password: 'admin&123+' } }"))
             {
                 Setup.Config("LoginMode=1");
                 Assert.False(Login.Instance.connectServer());
@@ -323,7 +325,7 @@ namespace sydenor.printhub.notify.Tests
 
                 Assert.False(service.InitClientSetting("admin", "wrong", ClientCommon.mac));
                 Assert.Equal("用户名或密码错误", service.m_strError);
-                Assert.True(service.InitClientSetting("admin", "admin123", ClientCommon.mac));
+                Assert.True(service.InitClientSetting("admin", "admin&123+", ClientCommon.mac));
 
                 Assert.True(Login.Instance.connectServer());
             }
