@@ -121,8 +121,8 @@ namespace sydenor.printhub.notify
                         return null;
                     }
                     //from或值不能超过255
-                    Int32 value = Int32.Parse(ipNumRange[0]);
-                    if (value < 0 || value > 255)
+                    Int32 value;
+                    if (!Int32.TryParse(ipNumRange[0], out value) || value < 0 || value > 255)
                     {
                         err = "非法的ip网段格式:" + ipNum + "，大于255" ;
                         return null;
@@ -130,8 +130,7 @@ namespace sydenor.printhub.notify
                     froms[i] = value;
 
                     //to@值不能超过255.
-                    value = Int32.Parse(ipNumRange[1]);
-                    if (value < 0 || value > 255)
+                    if (!Int32.TryParse(ipNumRange[1], out value) || value < 0 || value > 255)
                     {
                         err = "非法的ip网段格式:" + ipNum + "，大于255";
                         return null;
@@ -148,8 +147,8 @@ namespace sydenor.printhub.notify
                 {
 
                     //from或值不能超过255
-                    Int32 value = Int32.Parse(ipNum);
-                    if (value < 0 || value > 255)
+                    Int32 value;
+                    if (!Int32.TryParse(ipNum, out value) || value < 0 || value > 255)
                     {
                         err = "非法的ip网段格式:" +  ipNum; 
                         return null;
@@ -291,9 +290,9 @@ namespace sydenor.printhub.notify
             serverInfo.IP = group[0];
             Int32 port = 80;//默认是80 
              
-            if (group.Length > 1)
+            if (group.Length > 1 && !Int32.TryParse(group[1], out port))
             {
-                Int32.TryParse(group[1], out port);
+                port = 80;
             }
             serverInfo.Port = port;
 

@@ -29,6 +29,8 @@ namespace sydenor.printhub.notify.Tests
         [InlineData("10.0.0.5-5", "10.0.0.5")]      // from not below to
         [InlineData("10.0.0.1-2-3", "10.0.0.2")]    // not an interval
         [InlineData("10.0.0.1-300", "10.0.0.200")]  // above 255
+        [InlineData("10.0.x.1", "10.0.0.1")]        // not a number
+        [InlineData("10.0.0.1-x", "10.0.0.1")]      // not a number in an interval
         public void ServerInfoRefusesBadRanges(string range, string ip)
         {
             ServerInfo server = new ServerInfo();
@@ -40,6 +42,7 @@ namespace sydenor.printhub.notify.Tests
         [InlineData("https://print.example:8443", "https://print.example:8443")]
         [InlineData("http://print.example", "http://print.example:80")]
         [InlineData("print.example:8080", "http://print.example:8080")]
+        [InlineData("print.example:", "http://print.example:80")]
         public void ServerInfoParsesProtocolHostAndPort(string text, string parsed)
         {
             Assert.Equal(parsed, ServerInfo.parseInfo(text).ToString());
