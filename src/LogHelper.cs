@@ -73,8 +73,10 @@ namespace sydenor.printhub.notify
                     {
                         mylog.Info(info);
                     }
-                    else
+                    else if (obj is Exception)
                         mylog.Info(info, (Exception)obj);
+                    else
+                        mylog.Info(info + obj);
                 }
             }
             catch (Exception ex)
