@@ -355,8 +355,7 @@ namespace sydenor.printhub.notify
                 }
 
                 joRet = jRet;
-                string token = jRet["token"].ToString();
-                return token;
+                return jRet["token"].ToString();
             }
             catch (Exception ex)
             {
@@ -399,8 +398,7 @@ namespace sydenor.printhub.notify
                 }
 
                 joRet = jRet;
-                string token = jRet["token"].ToString();
-                return token;
+                return jRet["token"].ToString();
             }
             catch (Exception ex)
             {

@@ -26,7 +26,7 @@ namespace sydenor.printhub.notify
         public static string PostMessage(string url, NameValueCollection data)
         {
             ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(CheckValidationResult);
-            var boundary = string.Format("---------------------------" + DateTime.Now.Ticks.ToString("x"));
+            var boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
             byte[] boundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
             byte[] endBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
 
@@ -59,9 +59,7 @@ namespace sydenor.printhub.notify
                     rs.Write(endBytes, 0, endBytes.Length);
                 }
 
-                HttpWebResponse response = null;
-
-                response = (HttpWebResponse)req.GetResponse();
+                HttpWebResponse response = (HttpWebResponse)req.GetResponse();
 
                 using (var sr = new StreamReader(response.GetResponseStream()))
                 {
@@ -78,7 +76,7 @@ namespace sydenor.printhub.notify
 
         public static string HttpUploadFile(string url, string fileName, NameValueCollection data, Encoding encoding)
         {
-            var boundary = string.Format("---------------------------" + DateTime.Now.Ticks.ToString("x"));
+            var boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
             byte[] boundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
             byte[] endBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
 
@@ -135,9 +133,7 @@ namespace sydenor.printhub.notify
 
             }
 
-            HttpWebResponse response = null;
-
-            response = (HttpWebResponse)req.GetResponse();
+            HttpWebResponse response = (HttpWebResponse)req.GetResponse();
 
             using (var sr = new StreamReader(response.GetResponseStream()))
             {
@@ -178,7 +174,7 @@ namespace sydenor.printhub.notify
         }
     }
 
-    class MyHttpClienHanlder : HttpClientHandler
+    class MyHttpClientHandler : HttpClientHandler
     {
         protected override System.Threading.Tasks.Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
         {

@@ -432,8 +432,7 @@ namespace sydenor.printhub.notify
                 serverInfo.IsLiving = (code == "01");
                 if (code == "01")
                 {
-                    string clientIP = json["localIP"].ToString();
-                    return clientIP;
+                    return json["localIP"].ToString();
                    
                 }
                 else
@@ -450,7 +449,7 @@ namespace sydenor.printhub.notify
 
         }
 
-        private static readonly HttpClient client = new HttpClient(new MyHttpClienHanlder());
+        private static readonly HttpClient client = new HttpClient(new MyHttpClientHandler());
 
 
         public static string CreateGetHttpResponse(string url)

@@ -20,7 +20,7 @@ namespace sydenor.printhub.notify
             using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("127.0.0.1", TcpServer.listenPort))
             {
                 NetworkStream stream = client.GetStream();
-                Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(realMsg.ToCharArray());
+                Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(realMsg);
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Close();
                 client.Close();

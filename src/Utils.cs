@@ -95,7 +95,7 @@ namespace sydenor.printhub.notify
             var pos = message.LastIndexOf(TAG);
             if (pos > 0)
             {
-                var sign = message.Substring(pos + 3);
+                var sign = message.Substring(pos + TAG.Length);
                 var msg = message.Substring(0, pos);
                 var realSign = sha256(userId + msg);
                 if (sign == realSign)
