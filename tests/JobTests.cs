@@ -17,7 +17,7 @@ using Xunit;
 namespace sydenor.printhub.notify.Tests
 {
     /// <summary>
-    /// One test a job of JOBS.md, through the program's classes as it joins them, against the stand-ins.
+    /// One test for each of the program's jobs, through the program's classes as it joins them, against the stand-ins.
     /// </summary>
     public class JobTests
     {
